@@ -20,4 +20,21 @@ public static class GlobalPayHostedCheckoutDefaults
     public static int DefaultEmbeddedIframeHeight => 550;
 
     public static string EncryptMask => "********";
+
+    public static string VIEWPATH => $"{Global.PluginLocation}/Views";
+
+    public static string PAYMENT_INFO_VIEW => "PaymentInfo";
+
+    /// <summary>The gateway's result code for a declined card</summary>
+    public static string DeclineReasonCode => "101";
+
+    public static string GatewayUrlDataTypeRequest => "Request";
+
+    public static string SandboxServerUrl => Environment.GetEnvironmentVariable("GLOBALPAY_SANDBOX_URL") is { Length: > 0 } url ? url : "https://pay.sandbox.realexpayments.com/pay";
+
+    public static string LiveServerUrl => "https://pay.realexpayments.com/pay";
+
+    public static string HostedPaymentConfigVersion => "2";
+
+    public static string PendingOrderSignatureSalt => "MelveVo.GlobalPayHostedCheckout.PendingOrder:";
 }

@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
         private readonly bool _showDebugInfo;
 
         // Диагностика API-запросов
-        private FNSLogger fnsLogger;
+        private ZENDATRALogger fnsLogger;
 
         #endregion
 
@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
             _globalPaySettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(globalPaySettings);
             
             _showDebugInfo = _globalPaySettings.showDebugInfo;
-            fnsLogger = new FNSLogger(_showDebugInfo);
+            fnsLogger = new ZENDATRALogger(_showDebugInfo);
       
         }
 
@@ -447,7 +447,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
 
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + "Admin/GlobalPayHostedCheckout/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/GlobalPayHostedCheckoutSettings/Configure";
         }
 
         public Type GetPublicViewComponent()

@@ -111,7 +111,7 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
     {
         PaymentInfoModel model = new PaymentInfoModel();
 
-        if (_globalPayPaymentSettings.CreateOrderMode == CreateOrderMode.PaymentInfo)
+        if (_globalPayPaymentSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
             return await ViewAsync(GetViewName(GlobalPayHostedCheckoutDefaults.PAYMENT_INFO_VIEW), model);
 
         var customer = await _workContext.GetCurrentCustomerAsync();

@@ -457,7 +457,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
             var tempHash = GenerationUtils.GenerateHash(
                 _globalPayPaymentSettings.SharedSecret,
                 transaction.Timestamp,
-                timestamp,
+                Request.Form["MERCHANT_ID"].ToString(),
                 transaction.OrderId,
                 transaction.ResponseCode,
                 transaction.ResponseMessage,
@@ -476,7 +476,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
                 callProperties.AppendLine($"Timestamp : {transaction.Timestamp}");
                 if (transaction.AuthorizedAmount != null)
                 {
-                    callProperties.AppendLine($"AuthorizedAmount : {transaction.AuthorizedAmount / 100}");
+                    callProperties.AppendLine($"AuthorizedAmount : {transaction.AuthorizedAmount}");
                 }
                 callProperties.AppendLine($"AuthorizationCode : {transaction.AuthorizationCode}");
                 callProperties.AppendLine($"tempHash : {tempHash}");
