@@ -145,9 +145,9 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Helpers
             {
                 PaymentData data = new()
                 {
-                    AvsAddressResult = read(AvsAddressResultField, 10),
-                    AvsPostcodeResult = read(AvsPostcodeResultField, 10),
-                    CvnResult = read(CvnResultField, 10),
+                    AvsAddressResult = read(AvsAddressResultField, 11),
+                    AvsPostcodeResult = read(AvsPostcodeResultField, 11),
+                    CvnResult = read(CvnResultField, 11),
                     PaymentMethod = read(PaymentMethodField, 50),
                     Eci = read(EciField, 10)
                 };

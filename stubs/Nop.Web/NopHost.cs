@@ -54,6 +54,7 @@ public static class NopHost
 
         var services = builder.Services;
         services.AddNopServices(data);
+        services.AddAuthentication("Cookies").AddCookie("Cookies", options => options.LoginPath = "/");
         var mvc = services.AddControllersWithViews().AddRazorRuntimeCompilation();
         assemblies.ForEach(a => mvc.AddApplicationPart(a));
         foreach (var type in pluginTypes.Concat(typeof(NopData).Assembly.GetTypes()).Where(t => t.IsClass && typeof(ISettings).IsAssignableFrom(t)))
