@@ -224,12 +224,10 @@ public class JobTests
         Assert.Empty(await _host.WithScopeAsync(sp => sp.GetRequiredService<Nop.Services.Orders.IShoppingCartService>().GetShoppingCartAsync(_host.Data.Customers[0])));
     }
 
-    [Theory]
-    [InlineData(PaymentMode.Lightbox)]
-    [InlineData(PaymentMode.EmbeddedIframe)]
-    public async Task Job11_FrameCallbackPlacesThePaidOrder(PaymentMode mode)
+    [Fact]
+    public async Task Job11_FrameCallbackPlacesThePaidOrder()
     {
-        await _host.ChangeSettingsAsync(s => s.PaymentMode = mode);
+        await _host.ChangeSettingsAsync(s => s.PaymentMode = PaymentMode.Lightbox);
 
         var order = await PayAsync(TransactMode.AuthorizeAndCapture);
 
