@@ -76,10 +76,9 @@ namespace GlobalPayments.Api.Entities
         public string ResponseMessage { get; set; }
         public string Timestamp { get; set; }
         public Dictionary<string, string> ResponseValues { get; set; }
-        public PaymentMethodType PaymentMethodType { get; set; }
 
         public static Transaction FromId(string transactionId, string orderId = null, PaymentMethodType paymentMethodType = PaymentMethodType.Credit) =>
-            new() { TransactionId = transactionId, OrderId = orderId, PaymentMethodType = paymentMethodType };
+            new() { TransactionId = transactionId, OrderId = orderId };
 
         public ManagementBuilder Capture(decimal? amount = null) => new("settle", this, amount);
         public ManagementBuilder Refund(decimal? amount = null) => new("rebate", this, amount);

@@ -181,7 +181,7 @@ namespace Nop.Core.Domain.Orders
 
     public enum OrderStatus { Pending = 10, Processing = 20, Complete = 30, Cancelled = 40 }
 
-    public enum ShoppingCartType { ShoppingCart = 1, Wishlist = 2 }
+    public enum ShoppingCartType { ShoppingCart = 1 }
 
     public class Order : BaseEntity
     {
@@ -194,7 +194,6 @@ namespace Nop.Core.Domain.Orders
         public PaymentStatus PaymentStatus { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
-        public decimal CurrencyRate { get; set; }
         public decimal OrderSubtotal { get; set; }
         public decimal PaymentMethodAdditionalFee { get; set; }
         public decimal OrderTotal { get; set; }
@@ -215,7 +214,6 @@ namespace Nop.Core.Domain.Orders
         public int OrderId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
-        public decimal PriceInclTax { get; set; }
     }
 
     public class OrderNote : BaseEntity

@@ -120,7 +120,6 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        Task InformationAsync(string message, Exception exception = null);
         Task WarningAsync(string message, Exception exception = null);
         Task ErrorAsync(string message, Exception exception = null);
     }
@@ -142,7 +141,6 @@ namespace Nop.Services.Orders
         Task<Order> GetOrderByIdAsync(int orderId);
         Task<Order> GetOrderByGuidAsync(Guid orderGuid);
         Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
-        Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId);
         Task InsertOrderNoteAsync(OrderNote orderNote);
         Task UpdateOrderAsync(Order order);
     }

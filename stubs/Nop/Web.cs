@@ -34,7 +34,7 @@ namespace Nop.Web.Areas.Admin.Controllers
 
 namespace Nop.Web.Areas.Admin.Models.Common
 {
-    public enum SystemWarningLevel { Pass, Recommendation, Warning, Fail, CopyrightRemovalKey }
+    public enum SystemWarningLevel { CopyrightRemovalKey }
 
     public class SystemWarningModel
     {

@@ -175,7 +175,6 @@ namespace Nop.Services.Orders
         public Task<Order> GetOrderByIdAsync(int orderId) { lock (_data.Sync) return Task.FromResult(_data.Orders.FirstOrDefault(o => o.Id == orderId)); }
         public Task<Order> GetOrderByGuidAsync(Guid orderGuid) { lock (_data.Sync) return Task.FromResult(_data.Orders.FirstOrDefault(o => o.OrderGuid == orderGuid)); }
         public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId) { lock (_data.Sync) return Task.FromResult<IList<OrderItem>>(_data.OrderItems.Where(i => i.OrderId == orderId).ToList()); }
-        public Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) { lock (_data.Sync) return Task.FromResult<IList<OrderNote>>(_data.OrderNotes.Where(n => n.OrderId == orderId).ToList()); }
 
         public Task InsertOrderNoteAsync(OrderNote orderNote)
         {

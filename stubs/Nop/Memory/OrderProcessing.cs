@@ -77,7 +77,6 @@ namespace Nop.Services.Orders
                 PaymentStatus = payment.NewPaymentStatus,
                 PaymentMethodSystemName = request.PaymentMethodSystemName,
                 CustomerCurrencyCode = currency.CurrencyCode,
-                CurrencyRate = currency.Rate,
                 OrderSubtotal = await totals.GetShoppingCartSubTotalAsync(cart),
                 PaymentMethodAdditionalFee = await ((OrderTotalCalculationService)totals).GetPaymentMethodFeeAsync(cart),
                 OrderTotal = (await totals.GetShoppingCartTotalAsync(cart)).shoppingCartTotal.Value,
@@ -90,8 +89,7 @@ namespace Nop.Services.Orders
                 order.Id = _data.NextId(_data.Orders);
                 _data.Orders.Add(order);
                 foreach (var item in cart)
-                    _data.OrderItems.Add(new OrderItem { Id = _data.NextId(_data.OrderItems), OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity,
-                        PriceInclTax = _data.Products.First(p => p.Id == item.ProductId).Price });
+                    _data.OrderItems.Add(new OrderItem { Id = _data.NextId(_data.OrderItems), OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity });
                 _data.CartItems.RemoveAll(i => cart.Any(c => c.Id == i.Id));
             }
             await NoteAsync(order, "Order placed");

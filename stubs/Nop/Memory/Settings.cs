@@ -181,7 +181,6 @@ namespace Nop.Services.Logging
             return Task.CompletedTask;
         }
 
-        public Task InformationAsync(string message, Exception exception = null) => InsertAsync("Information", message, exception);
         public Task WarningAsync(string message, Exception exception = null) => InsertAsync("Warning", message, exception);
         public Task ErrorAsync(string message, Exception exception = null) => InsertAsync("Error", message, exception);
     }
