@@ -36,8 +36,6 @@ public static class NopHost
 
         var data = builder.Configuration.GetSection("Seed").Get<NopData>();
         data.Stores[0].Url = baseUrl + "/";
-        foreach (var (key, value) in data.Settings)
-            data.SettingValues[(key.ToLowerInvariant(), 0)] = value;
         foreach (var resource in builder.Configuration.GetSection("LocaleResources").GetChildren())
             data.LocaleResources[resource.Key] = resource.Value;
 
@@ -81,6 +79,8 @@ public static class NopHost
         using var scope = app.Services.CreateScope();
         foreach (var descriptor in data.Plugins)
             scope.ServiceProvider.GetRequiredService<PluginService>().InstallAsync(descriptor.SystemName).GetAwaiter().GetResult();
+        foreach (var (key, value) in data.Settings)
+            data.SettingValues[(key.ToLowerInvariant(), 0)] = value;
         return app;
     }
 }

@@ -236,7 +236,10 @@ namespace Nop.Services.Payments
         Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form);
         Task<string> GetPaymentMethodDescriptionAsync();
         Type GetPublicViewComponent();
+        Task<bool> CanRePostProcessPaymentAsync(Order order);
         PaymentMethodType PaymentMethodType { get; }
+        RecurringPaymentType RecurringPaymentType { get; }
+        bool SkipPaymentInfo { get; }
     }
 
     public interface IPaymentPluginManager

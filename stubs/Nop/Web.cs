@@ -66,8 +66,7 @@ namespace Nop.Web.Framework.Mvc.Filters
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Class, AllowMultiple = true)]
     public class CheckPermissionAttribute : Attribute
     {
-        public CheckPermissionAttribute(string permission) { Permission = permission; }
-        public string Permission { get; }
+        public CheckPermissionAttribute(string permission) { }
     }
 }
 

@@ -9,14 +9,17 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Configuration;
+using Nop.Services.Security;
 using Nop.Web;
 using Xunit;
 
 namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Tests;
 
-/// <summary>The host stand-in with the plug-in, started once on a loopback port.</summary>
+/// <summary>The host stand-in with the plug-in, started once on a loopback port with the credentials stored encrypted, as the README says.</summary>
 public sealed class HostFixture : IAsyncLifetime
 {
+    private bool _encryptCredentials;
+
     public WebApplication App { get; private set; }
     public string BaseUrl { get; private set; }
     public NopData Data { get; private set; }
@@ -29,9 +32,10 @@ public sealed class HostFixture : IAsyncLifetime
         listener.Stop();
         Environment.SetEnvironmentVariable("GLOBALPAY_SANDBOX_URL", BaseUrl + "/globalpay/pay");
         Environment.SetEnvironmentVariable(TestDataPlugin.LicenseServerVariable, BaseUrl + "/license");
-        App = NopHost.Build(new[] { "--urls", BaseUrl });
+        App = NopHost.Build(new[] { "--urls", BaseUrl, "--Seed:Settings:globalpayhostedcheckoutsettings.encryptcredentials=True" });
         await App.StartAsync();
         Data = App.Services.GetRequiredService<NopData>();
+        _encryptCredentials = (await SettingsAsync()).EncryptCredentials;
     }
 
     public async Task DisposeAsync() => await App.DisposeAsync();
@@ -55,16 +59,18 @@ public sealed class HostFixture : IAsyncLifetime
     public Task SetSettingAsync<T>(string key, T value) =>
         WithScopeAsync(async sp => { await sp.GetRequiredService<ISettingService>().SetSettingAsync(key, value); return 0; });
 
-    /// <summary>The seeded carts, addresses and order settings, the stand-in gateway's merchant, a trial that started today.</summary>
+    /// <summary>The seeded carts, addresses and order settings, the stand-in gateway's merchant stored as the host started, a trial that started today.</summary>
     public async Task ResetAsync()
     {
         foreach (var key in Data.SettingValues.Keys.Where(k => k.Key.StartsWith("globalpayhostedcheckoutsettings.") && k.StoreId != 0))
             Data.SettingValues.TryRemove(key, out _);
+        var encryption = await WithScopeAsync(sp => Task.FromResult(sp.GetRequiredService<IEncryptionService>()));
+        string Stored(string credential) => _encryptCredentials ? encryption.EncryptText(credential) : credential;
         await ChangeSettingsAsync(s =>
         {
-            (s.MerchantId, s.AccountId, s.SharedSecret, s.RebatePassword, s.UseSandbox) = ("demomerchant", "internet", "demosecret", "demorebate", true);
-            (s.TransactMode, s.PaymentMode, s.CreateOrderMode, s.EmbeddedIframeHeight) = (TransactMode.Authorize, PaymentMode.Redirect, CreateOrderMode.AfterPayment, 550);
-            (s.AdditionalFee, s.AdditionalFeePercentage, s.SupportMultiCurrency, s.showDebugInfo, s.SerialNumber, s.EncryptCredentials) = (0, false, false, false, "", false);
+            (s.MerchantId, s.AccountId, s.SharedSecret, s.RebatePassword, s.UseSandbox) = ("demomerchant", "internet", Stored("demosecret"), Stored("demorebate"), true);
+            (s.TransactMode, s.PaymentMode, s.CreateOrderMode, s.EmbeddedIframeHeight, s.SkipPaymentInfo) = (TransactMode.Authorize, PaymentMode.Redirect, CreateOrderMode.AfterPayment, 550, false);
+            (s.AdditionalFee, s.AdditionalFeePercentage, s.SupportMultiCurrency, s.showDebugInfo, s.SerialNumber, s.EncryptCredentials) = (0, false, false, false, "", _encryptCredentials);
         });
         await SetSettingAsync("ordersettings.minordertotalamount", 0m);
         await SetSettingAsync(TestDataPlugin.TrialStartKey, DateTime.UtcNow.ToString("o"));

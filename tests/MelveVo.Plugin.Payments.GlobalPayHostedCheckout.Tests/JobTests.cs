@@ -92,7 +92,7 @@ public class JobTests
     [Fact]
     public async Task Job04_ConfigurePageShowsSettingsAndLicence()
     {
-        await _host.ChangeSettingsAsync(s => (s.EncryptCredentials, s.MerchantId, s.PaymentMode) = (true, "shown-merchant", PaymentMode.EmbeddedIframe));
+        await _host.ChangeSettingsAsync(s => (s.MerchantId, s.PaymentMode) = ("shown-merchant", PaymentMode.EmbeddedIframe));
 
         var page = await _browser.GetAsync(Configure);
 
@@ -108,7 +108,6 @@ public class JobTests
     [Fact]
     public async Task Job05_ConfigureSaveKeepsMaskedSecretStoreOverridesAndSendsSerialNumber()
     {
-        await _host.ChangeSettingsAsync(s => s.EncryptCredentials = true);
         await _browser.PostAsync(Configure, new Dictionary<string, string> { ["SharedSecret"] = "demosecret", ["MerchantId"] = "demomerchant", ["AccountId"] = "internet" });
         var storedSecret = (await _host.SettingsAsync()).SharedSecret;
         await _browser.PostAsync("/Admin/Admin/StoreScope", new Dictionary<string, string> { ["storeId"] = "1" });
@@ -240,6 +239,8 @@ public class JobTests
     {
         await _host.ChangeSettingsAsync(s => (s.CreateOrderMode, s.TransactMode) = (CreateOrderMode.BeforePayment, TransactMode.AuthorizeAndCapture));
         Assert.DoesNotContain("gp-hpp-form", await _browser.GetAsync("/Shop/PaymentInfo"));
+        await _host.ChangeSettingsAsync(s => s.SkipPaymentInfo = true);
+        Assert.Contains("<h1>Confirm order</h1>", await _browser.GetAsync("/Shop/PaymentInfo"));
 
         var redirectHandler = await _browser.PostAsync("/Shop/Confirm", new Dictionary<string, string>());
         var order = _host.Data.Orders.Last();
@@ -346,13 +347,13 @@ public class JobTests
     [Fact]
     public async Task Job20_RecurringPaymentsAreNotSupported()
     {
-        await _host.ChangeSettingsAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
-        await _browser.PostAsync("/Shop/AddToCart", new Dictionary<string, string> { ["productId"] = "3" });
         await _browser.GetAsync("/Shop/PaymentInfo");
+        await _browser.PostAsync("/Shop/AddToCart", new Dictionary<string, string> { ["productId"] = "3" });
 
-        var page = await _browser.PostAsync("/Shop/Confirm", new Dictionary<string, string>());
-
-        Assert.Contains("<li>Recurring payment not supported</li>", page);
+        Assert.Contains("<li>Recurring payment not supported</li>", await _browser.PostAsync("/Shop/Confirm", new Dictionary<string, string>()));
+        var page = await _browser.GetAsync("/Shop/PaymentInfo");
+        Assert.Contains("No payment method", page);
+        Assert.DoesNotContain("gp-hpp-form", page);
     }
 
     [Fact]
@@ -363,5 +364,22 @@ public class JobTests
         var page = await _browser.GetAsync("/Shop/PaymentInfo");
 
         Assert.Contains("<div id=\"widget-zone-body_end_html_tag_before\"></div>", page);
+    }
+
+    [Fact]
+    public async Task Job22_RetryPaymentPaysADeclinedPendingOrder()
+    {
+        await _host.ChangeSettingsAsync(s => (s.CreateOrderMode, s.TransactMode) = (CreateOrderMode.BeforePayment, TransactMode.AuthorizeAndCapture));
+        await _browser.GetAsync("/Shop/PaymentInfo");
+        var declined = await _browser.PayAsync(await _browser.PostAsync("/Shop/Confirm", new Dictionary<string, string>()), card: "4263970000005263");
+        var order = _host.Data.Orders.Last();
+        Assert.Contains("<li>The transaction was declined</li>", declined);
+        Assert.Contains("id=\"retry-payment\"", await _browser.GetAsync($"/orderdetails/{order.Id}"));
+
+        var page = await _browser.PayAsync(await _browser.PostAsync($"/Shop/RetryPayment?orderId={order.Id}", new Dictionary<string, string>()));
+
+        Assert.Contains($"<h1>Order {order.Id}</h1>", page);
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+        Assert.DoesNotContain("retry-payment", page);
     }
 }

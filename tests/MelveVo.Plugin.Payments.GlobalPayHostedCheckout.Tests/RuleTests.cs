@@ -143,22 +143,6 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task Payment_EncryptedCredentialsAreDecryptedForTheGateway()
-    {
-        await _host.ChangeSettingsAsync(s => s.EncryptCredentials = true);
-        await _browser.PostAsync("/Admin/GlobalPayHostedCheckoutSettings/Configure", new Dictionary<string, string>
-            { ["MerchantId"] = "demomerchant", ["AccountId"] = "internet", ["SharedSecret"] = "demosecret", ["RebatePassword"] = "demorebate", ["UseSandbox"] = "true", ["CreateOrderModeId"] = "2" });
-
-        await _browser.PayAsync(await _browser.GetAsync("/Shop/PaymentInfo"), Browser.GoodCard);
-        var order = _host.Data.Orders.Last();
-        await _browser.PostAsync($"/Admin/Admin/OrderAction/{order.Id}", new Dictionary<string, string> { ["command"] = "capture" });
-        await _browser.PostAsync($"/Admin/Admin/OrderAction/{order.Id}", new Dictionary<string, string> { ["command"] = "refund" });
-
-        Assert.NotEqual("demosecret", (await _host.SettingsAsync()).SharedSecret);
-        Assert.Equal(PaymentStatus.Refunded, order.PaymentStatus);
-    }
-
-    [Fact]
     public async Task Payment_PlacingTheOrderChecksTheModesConditions()
     {
         await _browser.GetAsync("/Shop/PaymentInfo");

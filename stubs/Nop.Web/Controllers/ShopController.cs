@@ -1,9 +1,10 @@
 // Stand-in for nopCommerce's public store pages: home, cart, customer and currency choice, checkout payment info
-// step, confirm order and order details.
+// step, confirm order, order details and retry payment.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -49,14 +50,23 @@ public class ShopController : Controller
         return RedirectToAction(nameof(Index));
     }
 
-    /// <summary>The payment step: the shop's one payment method is chosen, and its payment info view shown.</summary>
+    /// <summary>The payment step: the shop's one payment method is chosen, unless the cart is recurring and the method can't
+    /// take recurring payments, and its payment info view shown, or skipped when the method asks so.</summary>
     public async Task<IActionResult> PaymentInfo()
     {
+        var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
-        var method = _data.Plugins.FirstOrDefault(p => p.Installed && typeof(IPaymentMethod).IsAssignableFrom(p.PluginType));
-        if (method != null)
-            await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), NopCustomerDefaults.SelectedPaymentMethodAttribute, method.SystemName, store.Id);
-        return View(method == null ? null : await HttpContext.RequestServices.GetRequiredService<IPaymentPluginManager>().LoadPluginBySystemNameAsync(method.SystemName));
+        var cart = await HttpContext.RequestServices.GetRequiredService<IShoppingCartService>().GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var recurring = _data.Products.Any(p => p.IsRecurring && cart.Any(i => i.ProductId == p.Id));
+        var descriptor = _data.Plugins.FirstOrDefault(p => p.Installed && typeof(IPaymentMethod).IsAssignableFrom(p.PluginType));
+        var method = descriptor == null ? null : await HttpContext.RequestServices.GetRequiredService<IPaymentPluginManager>().LoadPluginBySystemNameAsync(descriptor.SystemName);
+        if (recurring && method?.RecurringPaymentType == RecurringPaymentType.NotSupported)
+            method = null;
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, method == null ? null : descriptor.SystemName, store.Id);
+        if (method?.SkipPaymentInfo != true)
+            return View(method);
+        await _orderProcessingService.SetProcessPaymentRequestAsync(new ProcessPaymentRequest());
+        return RedirectToAction(nameof(Confirm));
     }
 
     [HttpPost]
@@ -98,9 +108,40 @@ public class ShopController : Controller
 
     public async Task<IActionResult> OrderDetails(int orderId)
     {
-        var order = await HttpContext.RequestServices.GetRequiredService<IOrderService>().GetOrderByIdAsync(orderId);
-        if (order == null || order.CustomerId != (await _workContext.GetCurrentCustomerAsync()).Id)
+        var order = await GetOrderAsync(orderId);
+        if (order == null)
             return NotFound();
+        ViewBag.CanRetryPayment = await RePostMethodAsync(order) != null;
         return View(order);
+    }
+
+    /// <summary>Retry payment: the payment method sends the shopper on to pay a pending order again.</summary>
+    [HttpPost]
+    public async Task<IActionResult> RetryPayment(int orderId)
+    {
+        var order = await GetOrderAsync(orderId);
+        if (order == null)
+            return NotFound();
+        if (await RePostMethodAsync(order) is { } method)
+        {
+            await method.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+            if (Response.StatusCode is 301 or 302)
+                return new EmptyResult();
+        }
+        return RedirectToRoute("OrderDetails", new { orderId });
+    }
+
+    private async Task<Order> GetOrderAsync(int orderId)
+    {
+        var order = await HttpContext.RequestServices.GetRequiredService<IOrderService>().GetOrderByIdAsync(orderId);
+        return order?.CustomerId == (await _workContext.GetCurrentCustomerAsync()).Id ? order : null;
+    }
+
+    /// <summary>The order's payment method, when the order is pending and the method says it can post the payment again.</summary>
+    private async Task<IPaymentMethod> RePostMethodAsync(Order order)
+    {
+        var method = await HttpContext.RequestServices.GetRequiredService<IPaymentPluginManager>().LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
+        return method != null && order.OrderStatus != OrderStatus.Cancelled && order.PaymentStatus == PaymentStatus.Pending
+            && await method.CanRePostProcessPaymentAsync(order) ? method : null;
     }
 }

@@ -21,7 +21,7 @@ namespace Nop.Data
         public List<Customer> Customers { get; set; } = new();
         public List<Product> Products { get; set; } = new();
         public List<ShoppingCartItem> CartItems { get; set; } = new();
-        /// <summary>Settings by lower-case key, then by store id (0 = all stores).</summary>
+        /// <summary>The shop's stored settings for all stores, by key: the host applies them after the start-up install.</summary>
         public Dictionary<string, string> Settings { get; set; } = new();
         public string EncryptionKey { get; set; }
 
@@ -30,6 +30,7 @@ namespace Nop.Data
         public List<OrderNote> OrderNotes { get; } = new();
         public List<Log> Logs { get; } = new();
         public List<PluginDescriptor> Plugins { get; } = new();
+        /// <summary>Settings by lower-case key, then by store id (0 = all stores).</summary>
         public ConcurrentDictionary<(string Key, int StoreId), string> SettingValues { get; } = new();
         public ConcurrentDictionary<string, string> LocaleResources { get; } = new(StringComparer.OrdinalIgnoreCase);
         public ConcurrentDictionary<(string Entity, int Id, string Key, int StoreId), string> Attributes { get; } = new();
