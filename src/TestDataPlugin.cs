@@ -13,6 +13,8 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout;
 /// </summary>
 public class TestDataPlugin
 {
+    #region Fields
+
     public const string TrialStartKey = "melvevo.globalpayhostedcheckout.trialstart";
     public const int TrialDays = 30;
     public const string LicenseServerVariable = "MELVEVO_LICENSE_SERVER_URL";
@@ -28,6 +30,10 @@ public class TestDataPlugin
     private readonly List<string> _errors = new();
     private string _debug = string.Empty;
 
+    #endregion
+
+    #region Ctor
+
     public TestDataPlugin(ISettingService settingService, IStoreContext storeContext, IWebHelper webHelper)
     {
         _settingService = settingService;
@@ -35,14 +41,25 @@ public class TestDataPlugin
         _webHelper = webHelper;
     }
 
+    #endregion
+
+    #region Utilities
+
+    /// <summary>
+    /// Only a missing start begins the trial; a stored start that can't be read, or that lies in the future, is a trial that has ended
+    /// </summary>
     private async Task<DateTime> GetTrialEndAsync()
     {
         var start = await _settingService.GetSettingByKeyAsync<string>(TrialStartKey);
-        if (!DateTime.TryParse(start, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var trialStart))
+        if (string.IsNullOrEmpty(start))
         {
-            trialStart = DateTime.UtcNow;
-            await _settingService.SetSettingAsync(TrialStartKey, trialStart.ToString("o", CultureInfo.InvariantCulture));
+            var now = DateTime.UtcNow;
+            await _settingService.SetSettingAsync(TrialStartKey, now.ToString("o", CultureInfo.InvariantCulture));
+            return now.AddDays(TrialDays);
         }
+
+        if (!DateTime.TryParse(start, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var trialStart) || trialStart > DateTime.UtcNow)
+            return DateTime.UtcNow.Date;
 
         return trialStart.AddDays(TrialDays);
     }
@@ -93,6 +110,10 @@ public class TestDataPlugin
             _answers[key] = answer = await AskServerAsync("register", serialNumber);
         return answer;
     }
+
+    #endregion
+
+    #region Methods
 
     public async Task<LicenseStatus> GetLicenseStatusAsync()
     {
@@ -155,4 +176,6 @@ public class TestDataPlugin
     public bool HasErrors() => _errors.Any();
 
     public IList<string> GetErrors() => _errors;
+
+    #endregion
 }

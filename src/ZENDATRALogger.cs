@@ -5,13 +5,23 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout;
 /// </summary>
 public class ZENDATRALogger
 {
+    #region Fields
+
     private static readonly SemaphoreSlim _fileLock = new(1, 1);
     private readonly bool _showDebugInfo;
+
+    #endregion
+
+    #region Ctor
 
     public ZENDATRALogger(bool showDebugInfo)
     {
         _showDebugInfo = showDebugInfo;
     }
+
+    #endregion
+
+    #region Methods
 
     public string GetLogFilePath() => Path.Combine(AppContext.BaseDirectory, "App_Data", "GlobalPayHostedCheckout.log");
 
@@ -47,4 +57,6 @@ public class ZENDATRALogger
 
     /// <summary>The log file's content, or null when there is none</summary>
     public async Task<byte[]> ReadAllBytesAsync() => File.Exists(GetLogFilePath()) ? await File.ReadAllBytesAsync(GetLogFilePath()) : null;
+
+    #endregion
 }

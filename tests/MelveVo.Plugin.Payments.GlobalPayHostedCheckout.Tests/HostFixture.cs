@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -58,6 +59,10 @@ public sealed class HostFixture : IAsyncLifetime
 
     public Task SetSettingAsync<T>(string key, T value) =>
         WithScopeAsync(async sp => { await sp.GetRequiredService<ISettingService>().SetSettingAsync(key, value); return 0; });
+
+    /// <summary>The day the stored trial start's trial ends.</summary>
+    public string TrialEnd() => DateTime.Parse(Data.SettingValues[(TestDataPlugin.TrialStartKey, 0)], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+        .AddDays(TestDataPlugin.TrialDays).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>The seeded carts, addresses and order settings, the stand-in gateway's merchant stored as the host started, a trial that started today.</summary>
     public async Task ResetAsync()

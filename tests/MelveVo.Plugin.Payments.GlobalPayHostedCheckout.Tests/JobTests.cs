@@ -102,7 +102,7 @@ public class JobTests
         Assert.DoesNotContain("demosecret", page);
         Assert.Contains("id=\"gp-license-status\">Unregistered<", page);
         Assert.Contains($"id=\"gp-store-url\">{_host.BaseUrl}/<", page);
-        Assert.Contains($"class=\"notification-error\">Trial version: the trial period ends on {DateTime.UtcNow.AddDays(30):yyyy-MM-dd}", page);
+        Assert.Contains($"class=\"notification-error\">Trial version: the trial period ends on {_host.TrialEnd()}", page);
     }
 
     [Fact]
@@ -148,9 +148,14 @@ public class JobTests
     [Fact]
     public async Task Job07_ExtendTrialShowsTheServersRefusal()
     {
+        await _host.SetSettingAsync(TestDataPlugin.TrialStartKey, DateTime.UtcNow.AddDays(-31).ToString("o"));
+        await _host.ChangeSettingsAsync(s => s.showDebugInfo = true);
+
         var page = await _browser.GetAsync("/Admin/GlobalPayHostedCheckoutSettings/ExtendTrial");
 
         Assert.Contains("class=\"notification-error\">The trial period can&#x27;t be extended<", page);
+        Assert.Contains("id=\"gp-license-status\">TrialExpired<", page);
+        Assert.Contains("\"action\":\"renew\"", await _browser.GetAsync("/Admin/GlobalPayHostedCheckoutSettings/GetLogFile"));
     }
 
     [Fact]

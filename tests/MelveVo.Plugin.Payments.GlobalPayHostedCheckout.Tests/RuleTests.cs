@@ -52,7 +52,7 @@ public class RuleTests
         _host.Data.SettingValues.TryRemove((TestDataPlugin.TrialStartKey, 0), out _);
 
         Assert.Equal(LicenseStatus.Unregistered, await LicenceAsync(l => l.GetLicenseStatusAsync()));
-        Assert.Contains($"the trial period ends on {DateTime.UtcNow.AddDays(30):yyyy-MM-dd}", await LicenceAsync(l => l.GetMessageAboutLicenceAsync()));
+        Assert.Contains($"the trial period ends on {_host.TrialEnd()}", await LicenceAsync(l => l.GetMessageAboutLicenceAsync()));
 
         await StartTrialAsync(31);
         Assert.Equal(LicenseStatus.TrialExpired, await LicenceAsync(l => l.GetLicenseStatusAsync()));
@@ -75,16 +75,13 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task Licence_RenewingTheTrialIsRefusedWithTheServersReason()
+    public async Task Licence_AFutureOrUnreadableTrialStartIsAnEndedTrial()
     {
-        await StartTrialAsync(31);
-
-        var (renewed, errors, debug) = await LicenceAsync(async l => (await l.RenewTrialPeriodAsync(), l.GetErrors(), l.GetDebug()));
-
-        Assert.False(renewed);
-        Assert.Equal(new[] { "The trial period can't be extended" }, errors);
-        Assert.Contains("\"action\":\"renew\"", debug);
-        Assert.Equal(LicenseStatus.TrialExpired, await LicenceAsync(l => l.GetLicenseStatusAsync()));
+        foreach (var start in new[] { DateTime.UtcNow.AddDays(1).ToString("o"), "not a date" })
+        {
+            await _host.SetSettingAsync(TestDataPlugin.TrialStartKey, start);
+            Assert.Equal(LicenseStatus.TrialExpired, await LicenceAsync(l => l.GetLicenseStatusAsync()));
+        }
     }
 
     [Fact]
@@ -95,6 +92,15 @@ public class RuleTests
             await _browser.PostAsync("/Admin/Admin/Plugin", new Dictionary<string, string> { ["systemName"] = PluginLog.SystemName, ["command"] = command });
 
         Assert.Equal(LicenseStatus.TrialExpired, await LicenceAsync(l => l.GetLicenseStatusAsync()));
+    }
+
+    [Fact]
+    public async Task Configure_ARefusedValueSavesNothingAndSaysWhy()
+    {
+        var page = await _browser.PostAsync("/Admin/GlobalPayHostedCheckoutSettings/Configure", new Dictionary<string, string> { ["MerchantId"] = "changed", ["AdditionalFee"] = "1,5x" });
+
+        Assert.Contains("<li>The value &#x27;1,5x&#x27; is not valid for Additional fee.</li>", page);
+        Assert.Equal("demomerchant", (await _host.SettingsAsync()).MerchantId);
     }
 
     [Fact]
