@@ -250,7 +250,9 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 currency = customerCurrency;
             }
 
-            var amountInDescribedCurrrency = await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, capturePaymentRequest.Order.OrderTotal);
+            var amountInDescribedCurrrency = globalPayPaymentSettings.SupportMultiCurrency
+                ? capturePaymentRequest.Order.OrderTotal * capturePaymentRequest.Order.CurrencyRate
+                : await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, capturePaymentRequest.Order.OrderTotal);
 
             var amount = amountInDescribedCurrrency;
             var shippingSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);
@@ -316,7 +318,9 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 currency = customerCurrency;
             }
 
-            var amountInDescribedCurrrency = await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, refundPaymentRequest.AmountToRefund);
+            var amountInDescribedCurrrency = globalPayPaymentSettings.SupportMultiCurrency
+                ? refundPaymentRequest.AmountToRefund * refundPaymentRequest.Order.CurrencyRate
+                : await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, refundPaymentRequest.AmountToRefund);
 
             var amount = amountInDescribedCurrrency;
             var shippingSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);

@@ -284,7 +284,11 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Helpers
                     AccountId = globalPayPaymentSettings.AccountId,
                     SharedSecret = globalPayPaymentSettings.SharedSecret,
                     RebatePassword = globalPayPaymentSettings.RebatePassword,
-                    ServiceUrl = globalPayPaymentSettings.UseSandbox ? GlobalPayHostedCheckoutDefaults.SandboxServerUrl : GlobalPayHostedCheckoutDefaults.LiveServerUrl
+                    ServiceUrl = globalPayPaymentSettings.UseSandbox ? GlobalPayHostedCheckoutDefaults.SandboxServerUrl : GlobalPayHostedCheckoutDefaults.LiveServerUrl,
+                    HostedPaymentConfig = new HostedPaymentConfig
+                    {
+                        Version = GlobalPayHostedCheckoutDefaults.HostedPaymentConfigVersion
+                    }
                 };
                 ServicesContainer.ConfigureService(config, configName);
             }

@@ -173,7 +173,7 @@ namespace GlobalPayments.Api.Builders
                 ["CURRENCY"] = _currency,
                 ["TIMESTAMP"] = GenerationUtils.GenerateTimestamp(),
                 ["AUTO_SETTLE_FLAG"] = _autoSettle ? "1" : "0",
-                ["HPP_VERSION"] = config.HostedPaymentConfig?.Version,
+                ["HPP_VERSION"] = (config.HostedPaymentConfig ?? throw new ApiException("The config has no hosted payment config.")).Version,
                 ["HPP_CUSTOMER_FIRSTNAME"] = _data?.CustomerFirstName,
                 ["HPP_CUSTOMER_LASTNAME"] = _data?.CustomerLastName,
                 ["HPP_CUSTOMER_EMAIL"] = _data?.CustomerEmail,

@@ -194,6 +194,7 @@ namespace Nop.Core.Domain.Orders
         public PaymentStatus PaymentStatus { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
+        public decimal CurrencyRate { get; set; }
         public decimal OrderSubtotal { get; set; }
         public decimal PaymentMethodAdditionalFee { get; set; }
         public decimal OrderTotal { get; set; }

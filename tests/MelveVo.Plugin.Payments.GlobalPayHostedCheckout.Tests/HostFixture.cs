@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Configuration;
@@ -84,6 +85,8 @@ public sealed class HostFixture : IAsyncLifetime
             Data.Addresses.Clear();
             Data.Addresses.AddRange(App.Configuration.GetSection("Seed:Addresses").Get<List<Address>>());
             Data.Customers.ForEach(c => c.CurrencyId = null);
+            Data.Currencies.Clear();
+            Data.Currencies.AddRange(App.Configuration.GetSection("Seed:Currencies").Get<List<Currency>>());
         }
         FillCarts();
     }

@@ -334,7 +334,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job19_MultiCurrencyPaysAndCapturesInTheCustomersCurrency()
+    public async Task Job19_MultiCurrencyPaysCapturesAndRefundsInTheCustomersCurrencyAtTheOrdersRate()
     {
         await _host.ChangeSettingsAsync(s => s.SupportMultiCurrency = true);
         await _browser.PostAsync("/Shop/SetCurrency", new Dictionary<string, string> { ["currencyId"] = "2" });
@@ -344,9 +344,11 @@ public class JobTests
 
         await _browser.PayAsync(page);
         var order = _host.Data.Orders.Last();
+        _host.Data.Currencies[1].Rate = 1m;
 
         Assert.Equal(("EUR", PaymentStatus.Authorized), (order.CustomerCurrencyCode, order.PaymentStatus));
         Assert.Contains("id=\"payment-status\">Paid<", await OrderCommandAsync(order.Id, "capture"));
+        Assert.Contains("id=\"payment-status\">Refunded<", await OrderCommandAsync(order.Id, "refund"));
     }
 
     [Fact]

@@ -77,6 +77,7 @@ namespace Nop.Services.Orders
                 PaymentStatus = payment.NewPaymentStatus,
                 PaymentMethodSystemName = request.PaymentMethodSystemName,
                 CustomerCurrencyCode = currency.CurrencyCode,
+                CurrencyRate = currency.Rate,
                 OrderSubtotal = await totals.GetShoppingCartSubTotalAsync(cart),
                 PaymentMethodAdditionalFee = await ((OrderTotalCalculationService)totals).GetPaymentMethodFeeAsync(cart),
                 OrderTotal = (await totals.GetShoppingCartTotalAsync(cart)).shoppingCartTotal.Value,
