@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
         private readonly bool _showDebugInfo;
 
         // Диагностика API-запросов
-        private ZENDATRALogger fnsLogger;
+        private ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
             _globalPaySettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(globalPaySettings);
             
             _showDebugInfo = _globalPaySettings.showDebugInfo;
-            fnsLogger = new ZENDATRALogger(_showDebugInfo);
+            _zendatraLogger = new ZENDATRALogger(_showDebugInfo);
       
         }
 
@@ -94,8 +94,8 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
 
         public async Task LogMessageAsync(string message)
         {
-            if (_showDebugInfo && fnsLogger != null)
-                await fnsLogger.LogMessageAsync(message);
+            if (_showDebugInfo && _zendatraLogger != null)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task LogResponseValuesAsync(Order order, Transaction responce, string name)

@@ -43,7 +43,7 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
     private readonly GlobalPayHostedCheckoutSettings _globalPayPaymentSettings;
     private TestDataPlugin _vsn;
     private readonly bool _showDebugInfo;
-    private ZENDATRALogger _ZENDATRALogger;
+    private ZENDATRALogger _zendatraLogger;
     #endregion
 
     #region Ctor
@@ -80,7 +80,7 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
         _vsn = vsn;
 
         _showDebugInfo = _globalPayPaymentSettings.showDebugInfo;
-        _ZENDATRALogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
     #endregion
 
@@ -92,9 +92,9 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
     /// <param name="message">Message to log</param>
     private async Task LogMessageAsync(string message)
     {
-        if (_showDebugInfo && _ZENDATRALogger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
-            await _ZENDATRALogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
     }
