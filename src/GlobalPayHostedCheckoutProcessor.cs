@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
             _webHelper = webHelper;
             _httpContextAccessor = httpContextAccessor;
             _logger = logger;
-            _globalPaySettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(globalPaySettings);
+            _globalPaySettings = globalPaySettings.DecryptCredentials();
             
             _showDebugInfo = _globalPaySettings.showDebugInfo;
             _zendatraLogger = new ZENDATRALogger(_showDebugInfo);
@@ -98,11 +98,11 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 await _zendatraLogger.LogMessageAsync(message);
         }
 
-        private async Task LogResponseValuesAsync(Order order, Transaction responce, string name)
+        private async Task LogResponseValuesAsync(Order order, Transaction response, string name)
         {
             try
             {
-                if (responce == null)
+                if (response == null)
                     return;
 
                 // Формируем полный отчёт о транзакции
@@ -116,13 +116,13 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 if (!string.IsNullOrWhiteSpace(order.CaptureTransactionId))
                     sb.AppendLine($"CaptureTransactionId|  {order.CaptureTransactionId}|");
 
-                sb.AppendLine($"ResponseCode|  {responce.ResponseCode}|");
-                sb.AppendLine($"ResponseMessage|  {responce.ResponseMessage}|");
-                sb.AppendLine($"TransactionId|  {responce.TransactionId}|");
+                sb.AppendLine($"ResponseCode|  {response.ResponseCode}|");
+                sb.AppendLine($"ResponseMessage|  {response.ResponseMessage}|");
+                sb.AppendLine($"TransactionId|  {response.TransactionId}|");
 
-                if (responce.ResponseValues != null)
+                if (response.ResponseValues != null)
                 {
-                    foreach (var responseValue in responce.ResponseValues)
+                    foreach (var responseValue in response.ResponseValues)
                         sb.AppendLine($"{responseValue.Key}:  {responseValue.Value}");
                 }
 
@@ -141,8 +141,6 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                     await LogMessageAsync(sb.ToString());
             }
             catch (Exception) { }
-
-            return;
         }
 
         #endregion
@@ -237,7 +235,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
 
             var order = capturePaymentRequest.Order;
             var storeId = order.StoreId;
-            var globalPayPaymentSettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId));
+            var globalPayPaymentSettings = (await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId)).DecryptCredentials();
             var configName = GlobalPayHostedCheckoutHelper.CreateServicesContainer(globalPayPaymentSettings);
 
             var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(storeId);
@@ -250,16 +248,16 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 currency = customerCurrency;
             }
 
-            var amountInDescribedCurrrency = globalPayPaymentSettings.SupportMultiCurrency
+            var amountInDescribedCurrency = globalPayPaymentSettings.SupportMultiCurrency
                 ? capturePaymentRequest.Order.OrderTotal * capturePaymentRequest.Order.CurrencyRate
                 : await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, capturePaymentRequest.Order.OrderTotal);
 
-            var amount = amountInDescribedCurrrency;
-            var shippingSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);
+            var amount = amountInDescribedCurrency;
+            var shoppingCartSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);
 
-            if (shippingSettings.RoundPricesDuringCalculation)
+            if (shoppingCartSettings.RoundPricesDuringCalculation)
             {
-                amount = await _priceCalculationService.RoundPriceAsync(amountInDescribedCurrrency, currency);
+                amount = await _priceCalculationService.RoundPriceAsync(amountInDescribedCurrency, currency);
             }
 
             try
@@ -305,7 +303,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
 
             var order = refundPaymentRequest.Order;
             var storeId = order.StoreId;
-            var globalPayPaymentSettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId));
+            var globalPayPaymentSettings = (await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId)).DecryptCredentials();
             var configName = GlobalPayHostedCheckoutHelper.CreateServicesContainer(globalPayPaymentSettings);
 
             var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(storeId);
@@ -318,16 +316,16 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
                 currency = customerCurrency;
             }
 
-            var amountInDescribedCurrrency = globalPayPaymentSettings.SupportMultiCurrency
+            var amountInDescribedCurrency = globalPayPaymentSettings.SupportMultiCurrency
                 ? refundPaymentRequest.AmountToRefund * refundPaymentRequest.Order.CurrencyRate
                 : await CurrecyExtensions.ConvertAmountToCurrencyAsync(currency, refundPaymentRequest.AmountToRefund);
 
-            var amount = amountInDescribedCurrrency;
-            var shippingSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);
+            var amount = amountInDescribedCurrency;
+            var shoppingCartSettings = await _settingService.LoadSettingAsync<ShoppingCartSettings>(storeId);
 
-            if (shippingSettings.RoundPricesDuringCalculation)
+            if (shoppingCartSettings.RoundPricesDuringCalculation)
             {
-                amount = await _priceCalculationService.RoundPriceAsync(amountInDescribedCurrrency, currency);
+                amount = await _priceCalculationService.RoundPriceAsync(amountInDescribedCurrency, currency);
             }
 
             try
@@ -379,7 +377,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout
 
             var order = voidPaymentRequest.Order;
             var storeId = order.StoreId;
-            var globalPayPaymentSettings = MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions.EncryptExtentions.DecryptCredentials(await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId));
+            var globalPayPaymentSettings = (await _settingService.LoadSettingAsync<GlobalPayHostedCheckoutSettings>(storeId)).DecryptCredentials();
             var configName = GlobalPayHostedCheckoutHelper.CreateServicesContainer(globalPayPaymentSettings);
 
             try
