@@ -116,9 +116,7 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
 
         var customer = await _workContext.GetCurrentCustomerAsync();
 
-        Customer _customer = customer;
-
-        var cart = await _shoppingCartService.GetShoppingCartAsync(customer: _customer,
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer: customer,
             shoppingCartType: ShoppingCartType.ShoppingCart,
             storeId: (await _storeContext.GetCurrentStoreAsync()).Id);
 
@@ -210,8 +208,8 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
         {
             if (_showDebugInfo)
             {
-                await LogMessageAsync($"ðŸ”¹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Error: {ex.Message}.");
-                await LogMessageAsync($"ðŸ”¹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Check customer ID: {customer.Id} billingAddress ID: {customer.BillingAddressId?.ToString() ?? "null"} City empty: {billingAddress == null || string.IsNullOrWhiteSpace(billingAddress.City)} CountryId: {billingAddress?.CountryId?.ToString() ?? "null"} ZipPostalCode empty: {billingAddress == null || string.IsNullOrWhiteSpace(billingAddress.ZipPostalCode)} - shippingAddress ID: {customer.ShippingAddressId?.ToString() ?? "null"}.");
+                await LogMessageAsync($"🔹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Error: {ex.Message}.");
+                await LogMessageAsync($"🔹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Check customer ID: {customer.Id} billingAddress ID: {customer.BillingAddressId?.ToString() ?? "null"} City empty: {billingAddress == null || string.IsNullOrWhiteSpace(billingAddress.City)} CountryId: {billingAddress?.CountryId?.ToString() ?? "null"} ZipPostalCode empty: {billingAddress == null || string.IsNullOrWhiteSpace(billingAddress.ZipPostalCode)} - shippingAddress ID: {customer.ShippingAddressId?.ToString() ?? "null"}.");
             }
             model.Warnings.Add(ex.Message);
         }
@@ -236,7 +234,7 @@ public class GlobalPayHostedCheckoutPaymentViewComponent : NopViewComponent
 
             if (_showDebugInfo)
             {
-                await LogMessageAsync($"ðŸ”¹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Created HPPJSON: {model.HppJson}");
+                await LogMessageAsync($"🔹DEBUG - GlobalPayHostedCheckoutPaymentInfo Action, Created HPPJSON: {model.HppJson}");
             }
         }
 

@@ -413,13 +413,11 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
 
             var model = new CallbackMessageModel();
             var transaction = new Transaction();
-            var timestamp = "";
             var sHashValues = "";
 
             try
             {
                 transaction.Timestamp = Request.Form["TIMESTAMP"];
-                timestamp = Request.Form["HPP_TIMESTAMP"];
                 transaction.OrderId = Request.Form["ORDER_ID"];
                 transaction.ResponseCode = Request.Form["RESULT"];
                 transaction.ResponseMessage = Request.Form["MESSAGE"];
@@ -653,7 +651,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
             var warnings = new List<string>();
 
             if (showDebugInfo)
-                await DebugLogAsync(string.Format("GlobalPayHostedCheckoutController.PlaceOrderAsync"));
+                await DebugLogAsync("GlobalPayHostedCheckoutController.PlaceOrderAsync");
 
             var store = await _storeContext.GetCurrentStoreAsync();
             var shoppingCarts = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
