@@ -83,7 +83,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
 
         #region Methods
 
-        private string GetRouteName(string actionName)
+        private string GetViewName(string actionName)
         {
             return "Plugin" + actionName;
         }
@@ -160,7 +160,7 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
             }
 
             await NoticesAsync();
-            return View(GetRouteName("GlobalPayHostedCheckoutView"), model);
+            return View(GetViewName("GlobalPayHostedCheckoutView"), model);
         }
 
         [HttpPost]
@@ -184,11 +184,10 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Controllers
             gpSettings.AccountId = model.AccountId;
             if (gpSettings.EncryptCredentials)
             {
-                var encryptionService = EngineContext.Current.Resolve<IEncryptionService>();
                 if (!(model.SharedSecret ?? "").Equals(GlobalPayHostedCheckoutDefaults.EncryptMask))
-                    gpSettings.SharedSecret = encryptionService.EncryptText(model.SharedSecret ?? "");
+                    gpSettings.SharedSecret = _encryptionService.EncryptText(model.SharedSecret ?? "");
                 if (!(model.RebatePassword ?? "").Equals(GlobalPayHostedCheckoutDefaults.EncryptMask))
-                    gpSettings.RebatePassword = encryptionService.EncryptText(model.RebatePassword ?? "");
+                    gpSettings.RebatePassword = _encryptionService.EncryptText(model.RebatePassword ?? "");
             }
             else
             {

@@ -561,11 +561,10 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Helpers
           
             string configName = GetConfigName(globalPayPaymentSettings, GlobalPayHostedCheckoutDefaults.GatewayUrlDataTypeRequest);
 
-            string jsonObj = WithInvariantCulture(() =>
+            return WithInvariantCulture(() =>
             {
                 return authorizationBuilder.Serialize(configName);
             });
-            return jsonObj;
 
          }
     }
