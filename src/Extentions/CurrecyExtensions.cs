@@ -18,8 +18,8 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions
 
             if (shoppingCartSettings.RoundPricesDuringCalculation)
             {
-                var result = EngineContext.Current.Resolve<IPriceCalculationService>();
-                amount = await result.RoundPriceAsync(amount, currency);
+                var priceCalculationService = EngineContext.Current.Resolve<IPriceCalculationService>();
+                amount = await priceCalculationService.RoundPriceAsync(amount, currency);
             }
 
             return amount;

@@ -15,20 +15,20 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions
                 return pluginSettings;
             }
 
-            var decrytedSettings = pluginSettings.Clone();
+            var decryptedSettings = pluginSettings.Clone();
             var encryptService = EngineContext.Current.Resolve<IEncryptionService>();
 
             try
             {
-                decrytedSettings.SharedSecret = encryptService.DecryptText(pluginSettings.SharedSecret ?? "", "");
-                decrytedSettings.RebatePassword = encryptService.DecryptText(pluginSettings.RebatePassword ?? "", "");
+                decryptedSettings.SharedSecret = encryptService.DecryptText(pluginSettings.SharedSecret ?? "", "");
+                decryptedSettings.RebatePassword = encryptService.DecryptText(pluginSettings.RebatePassword ?? "", "");
             }
             catch (Exception ex)
             {
                 EngineContext.Current.Resolve<ILogger>().ErrorAsync("Decrypt credentials", ex).Wait(); 
             }
 
-            return decrytedSettings;
+            return decryptedSettings;
         }
     }
 }

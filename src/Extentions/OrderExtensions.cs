@@ -22,10 +22,10 @@ namespace MelveVo.Plugin.Payments.GlobalPayHostedCheckout.Extentions
             RecurringProductCyclePeriod? _cyclePeriod = null;
             int? _totalCycles = null;
 
-            var _orderService = EngineContext.Current.Resolve<IOrderService>();
+            var orderService = EngineContext.Current.Resolve<IOrderService>();
             var productService = EngineContext.Current.Resolve<IProductService>();
 
-            var recurringItems = await _orderService.GetOrderItemsAsync(order.Id);
+            var recurringItems = await orderService.GetOrderItemsAsync(order.Id);
             foreach (var sci in recurringItems)
             {
                 var product = await productService.GetProductByIdAsync(sci.ProductId);
